@@ -11,7 +11,9 @@ namespace GoogleTrendsScreensaver
         [STAThread]
         static void Main(string[] args)
         {
+#if NET
             Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+#endif
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
 
