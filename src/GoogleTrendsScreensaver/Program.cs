@@ -60,7 +60,6 @@ namespace GoogleTrendsScreensaver
                     "https://trends.google.com/tv/?rows=5&cols=5&geo=US",
                     "https://trends.google.com/tv/earth?rows=5&cols=5", true);
                 mainForm.Bounds = screens[0].Bounds;
-                mainForm.Bounds = screens[0].Bounds;
                 context.AddForm(mainForm);
             }
             else if (screens.Length == 2)
