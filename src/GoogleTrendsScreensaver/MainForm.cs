@@ -187,11 +187,6 @@ namespace GoogleTrendsScreensaver
             NavigateToCurrent();
         }
 
-        protected override void OnFormClosing(FormClosingEventArgs e)
-        {
-            base.OnFormClosing(e);
-        }
-
         private void MainForm_FormClosed(object sender, FormClosedEventArgs e)
         {
             // Attempt to stop timers and dispose WebView on form closed to let the process exit cleanly
